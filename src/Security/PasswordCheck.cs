@@ -1,0 +1,3 @@
+namespace SyriNia.Host.Security;
+
+internal enum PasswordCheck { Ok, Wrong, Locked, NotSet }

@@ -1,0 +1,5 @@
+using SIPSorcery.Net;
+
+namespace SyriNia.Host.Signaling;
+
+internal enum HostStatus { Connecting, Online, Offline }

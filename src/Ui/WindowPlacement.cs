@@ -1,0 +1,3 @@
+namespace SyriNia.Host.Ui;
+
+internal enum WindowPlacement { Default, BottomRight, CenterOnOwner }
