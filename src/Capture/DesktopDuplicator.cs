@@ -1,6 +1,7 @@
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using SharpGen.Runtime;
+using ResultCode = Vortice.DXGI.ResultCode;
 
 namespace SyriNia.Host.Capture;
 

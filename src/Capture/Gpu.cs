@@ -36,8 +36,8 @@ internal sealed class Gpu : IDisposable
             DriverType.Unknown,
             BgraSupport | VideoSupport,
             [Level_11_1, Level_11_0],
-            out var device,
-            out var context).CheckError();
+            out ID3D11Device device,
+            out ID3D11DeviceContext context).CheckError();
 
         // Varios hilos usan el mismo contexto, entre ellos el de eventos del
         // encoder.

@@ -1,5 +1,3 @@
-using SIPSorcery.Net;
-
 namespace SyriNia.Host.Signaling;
 
 internal enum HostStatus { Connecting, Online, Offline }
