@@ -4,6 +4,7 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.MediaFoundation;
 using SharpGen.Runtime;
+using ResultCode = Vortice.MediaFoundation.ResultCode;
 
 using static Vortice.MediaFoundation.MediaFactory;
 
@@ -369,3 +370,6 @@ internal sealed class H264Encoder : IDisposable
         _inputSlots.Dispose();
     }
 }
+
+/// <summary>Una unidad de acceso H.264 en Annex B.</summary>
+internal sealed record EncodedFrame(byte[] Data, bool KeyFrame);
