@@ -33,8 +33,11 @@ internal sealed class DesktopDuplicator : IDisposable
         Monitor = monitor;
         _output = gpu.OpenOutput(monitor.Output);
 
-        Width = (uint)monitor.Bounds.Width;
-        Height = (uint)monitor.Bounds.Height;
+        // La imagen duplicada llega sin rotar: en vertical (90/270°) ancho y
+        // alto van al revés que en el escritorio.
+        var rotated = _output.Description.Rotation is ModeRotation.Rotate90 or ModeRotation.Rotate270;
+        Width = (uint)(rotated ? monitor.Bounds.Height : monitor.Bounds.Width);
+        Height = (uint)(rotated ? monitor.Bounds.Width : monitor.Bounds.Height);
 
         Frame = gpu.Device.CreateTexture2D(new Texture2DDescription
         {

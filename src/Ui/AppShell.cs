@@ -104,9 +104,9 @@ internal sealed class AppShell
         // Stay on the app page; anything else opens in the external browser.
         web.NavigationStarting += (_, e) =>
         {
-            _uiReady = false; // until the page reports "ready" again
             if (IsAppPage(e.Uri) || e.Uri.StartsWith("data:", StringComparison.Ordinal))
             {
+                _uiReady = false; // until the page reports "ready" again
                 return;
             }
             e.Cancel = true;
@@ -127,7 +127,8 @@ internal sealed class AppShell
         web.WebMessageReceived += OnWebMessage;
         web.NavigationCompleted += (_, e) =>
         {
-            if (!e.IsSuccess)
+            // A navigation cancelled above (external link) also ends here, unsuccessful.
+            if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
             {
                 // No network (or unreachable server): our own notice, with automatic retry.
                 web.NavigateToString(OfflinePage());
