@@ -6,7 +6,7 @@ namespace SyriNia.Host.Capture;
 /// <summary>Una pantalla física como la ve la captura: sus límites en el escritorio virtual de Windows, en
 /// píxeles, con origen en la esquina izquierda/superior de la pantalla principal.</summary>
 internal sealed record MonitorInfo(
-    int Number,   // 1-indexed como lo muestra el selector en el visor (lo sugerido de §2.F3)
+    int Number,   // 1-indexed como lo muestra el selector en el visor
     uint Adapter, // índice de adaptador en la enumeración DXGI — el que usa la captura para encontrarlo
     uint Output,  // índice de salida dentro del adaptador
     System.Drawing.Rectangle Bounds,
@@ -29,7 +29,7 @@ internal static class Monitors
                     using (output)
                     {
                         var d = output.Description;
-                        if (!d.AttachedToDesktop) continue; // hay salidas que robaban ese índice del medio y dejaban nombres que no calzaban (§2.F3)
+                        if (!d.AttachedToDesktop) continue; // hay salidas que robaban ese índice del medio y dejaban nombres que no calzaban
                         var b = d.DesktopCoordinates;
                         found.Add((a, o, System.Drawing.Rectangle.FromLTRB(b.Left, b.Top, b.Right, b.Bottom)));
                     }
