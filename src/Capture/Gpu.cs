@@ -52,7 +52,7 @@ internal sealed class Gpu : IDisposable
     /// <summary>El output elegido, reutilizable tras reconstruir su duplicador.</summary>
     public IDXGIOutput1 OpenOutput(uint outputIndex)
     {
-        ((IDXGIAdapter)Adapter).EnumOutputs(outputIndex, out var output).CheckError();
+        Adapter.EnumOutputs(outputIndex, out var output).CheckError();
         using (output)
         {
             return output.QueryInterface<IDXGIOutput1>();

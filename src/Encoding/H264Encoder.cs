@@ -147,7 +147,7 @@ internal sealed class H264Encoder : IDisposable
 
             if (hardware)
             {
-                _events = (IMFMediaEventGenerator)_mft.QueryInterface<IMFMediaEventGenerator>();
+                _events = _mft.QueryInterface<IMFMediaEventGenerator>();
                 _eventThread = new Thread(PumpEvents) { IsBackground = true, Name = "H.264 encoder events" };
                 _eventThread.Start();
             }
