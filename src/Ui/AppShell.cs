@@ -16,8 +16,8 @@ internal sealed class AppShell
 {
     private const string WebView2DownloadUrl = "https://go.microsoft.com/fwlink/p/?LinkId=2124703";
 
-    private readonly Win32Window window;
-    private readonly Uri appUrl;
+    private readonly Win32Window _window;
+    private readonly Uri _appUrl;
     private readonly AccessPassword _password;
     private readonly string _appOrigin;
     private readonly TaskCompletionSource<CoreWebView2Environment> _environment = new();
@@ -32,8 +32,8 @@ internal sealed class AppShell
 
     public AppShell(Win32Window window, Uri appUrl, AccessPassword password)
     {
-        this.window = window;
-        this.appUrl = appUrl;
+        _window = window;
+        _appUrl = appUrl;
         _password = password;
         _appOrigin = appUrl.GetLeftPart(UriPartial.Authority);
         password.Changed += () => window.Post(PushState);
@@ -71,25 +71,25 @@ internal sealed class AppShell
         catch (WebView2RuntimeNotFoundException ex)
         {
             _environment.TrySetException(ex);
-            Win32.MessageBoxW(window.Handle,
+            Win32.MessageBoxW(_window.Handle,
                 "SyriNia necesita el componente \"Microsoft Edge WebView2\", que no está instalado en este equipo.\n\n" +
                 "Se abrirá la página de descarga de Microsoft.",
                 "SyriNia", 16u);
             OpenInBrowser(WebView2DownloadUrl);
-            window.Close();
+            _window.Close();
             return;
         }
 
-        _controller = await environment.CreateCoreWebView2ControllerAsync(window.Handle);
+        _controller = await environment.CreateCoreWebView2ControllerAsync(_window.Handle);
         _controller.DefaultBackgroundColor = Color.FromArgb(12, 14, 20);
         FitToWindow();
 
-        window.Resized += FitToWindow;
-        window.Moved += () =>
+        _window.Resized += FitToWindow;
+        _window.Moved += () =>
         {
             _controller.NotifyParentWindowPositionChanged();
         };
-        window.Focused += () => _controller.MoveFocus(CoreWebView2MoveFocusReason.Programmatic);
+        _window.Focused += () => _controller.MoveFocus(CoreWebView2MoveFocusReason.Programmatic);
 
         var web = _controller.CoreWebView2;
         var settings = web.Settings;
@@ -122,7 +122,7 @@ internal sealed class AppShell
         web.PermissionRequested += (_, e) =>
             e.State = CoreWebView2PermissionState.Deny;
         // Fullscreen elements of the page fill the whole window.
-        web.ContainsFullScreenElementChanged += (_, _) => window.SetFullscreen(web.ContainsFullScreenElement);
+        web.ContainsFullScreenElementChanged += (_, _) => _window.SetFullscreen(web.ContainsFullScreenElement);
 
         web.WebMessageReceived += OnWebMessage;
         web.NavigationCompleted += (_, e) =>
@@ -134,14 +134,14 @@ internal sealed class AppShell
                 web.NavigateToString(OfflinePage());
             }
         };
-        web.ProcessFailed += (_, _) => web.Navigate(appUrl.ToString());
+        web.ProcessFailed += (_, _) => web.Navigate(_appUrl.ToString());
 
-        web.Navigate(appUrl.ToString());
+        web.Navigate(_appUrl.ToString());
     }
 
     public void SetIdentity(string id)
     {
-        window.Post(() =>
+        _window.Post(() =>
         {
             _id = id;
             PushState();
@@ -150,7 +150,7 @@ internal sealed class AppShell
 
     public void SetStatus(HostStatus status)
     {
-        window.Post(() =>
+        _window.Post(() =>
         {
             _status = status;
             PushState();
@@ -159,7 +159,7 @@ internal sealed class AppShell
 
     public void SetIncoming(bool incoming)
     {
-        window.Post(() =>
+        _window.Post(() =>
         {
             _incoming = incoming;
             PushState();
@@ -168,7 +168,7 @@ internal sealed class AppShell
 
     public void SetUpdateAvailable(UpdateInfo update)
     {
-        window.Post(() =>
+        _window.Post(() =>
         {
             _update = update;
             PushState();
@@ -177,7 +177,7 @@ internal sealed class AppShell
 
     public void SetUpdateCheck(UpdateCheckResult result)
     {
-        window.Post(() =>
+        _window.Post(() =>
         {
             _updateCheck = result switch
             {
@@ -234,7 +234,7 @@ internal sealed class AppShell
             await Environment,
             new WindowOptions("SyriNia — Acceso sin supervisión", 440, 470)
             {
-                Owner = window,
+                Owner = _window,
                 Placement = WindowPlacement.CenterOnOwner,
             },
             "password.html",
@@ -313,10 +313,10 @@ internal sealed class AppShell
         {
             return;
         }
-        _controller.IsVisible = !window.IsMinimized;
-        if (!window.IsMinimized)
+        _controller.IsVisible = !_window.IsMinimized;
+        if (!_window.IsMinimized)
         {
-            _controller.Bounds = window.ClientBounds;
+            _controller.Bounds = _window.ClientBounds;
         }
     }
 
@@ -339,7 +339,7 @@ internal sealed class AppShell
         </style></head><body><div>
           <h2>Sin conexión a internet</h2>
           <p>SyriNia necesita internet para funcionar. Se reintentará automáticamente.</p>
-          <button onclick="location.href='{{appUrl}}'">Reintentar ahora</button>
-        </div><script>setTimeout(() => location.href = '{{appUrl}}', 5000);</script></body></html>
+          <button onclick="location.href='{{_appUrl}}'">Reintentar ahora</button>
+        </div><script>setTimeout(() => location.href = '{{_appUrl}}', 5000);</script></body></html>
         """;
 }
