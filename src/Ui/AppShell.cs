@@ -241,7 +241,7 @@ internal sealed class AppShell
             data: new JsonObject
             {
                 ["isSet"] = _password.IsSet,
-                ["minLength"] = 8,
+                ["minLength"] = AccessPassword.MinLength,
                 ["allowControl"] = _password.AllowControl,
             },
             activate: true);
